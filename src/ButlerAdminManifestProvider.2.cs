@@ -7,7 +7,7 @@ using Solo.Butler.Common.WellKnown;
 namespace Solo.Butler.Admin;
 
 /// <summary>Провайдер манифеста Admin для основного Solo API Butler.</summary>
-public sealed class ButlerAdminManifestProvider : IAdminManifestProvider
+internal sealed partial class ButlerAdminManifestProvider : IAdminManifestProvider
 {
     /// <summary>
     /// Only actions listed here are proxied through the named Butler client, so a new action id

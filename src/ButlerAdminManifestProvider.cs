@@ -7,7 +7,7 @@ namespace Solo.Butler.Admin;
 /// <summary>
 /// Provides manifest for Butler service management in admin.
 /// </summary>
-internal sealed class ButlerAdminManifestProvider : IManifestProvider
+internal sealed partial class ButlerAdminManifestProvider : IManifestProvider
 {
     /// <summary>
     /// Gets manifest.

@@ -10,7 +10,7 @@ namespace Solo.Butler.Admin;
 /// Routes on ActionId prefixes in the order written; the first match wins, and "integration.*" ids
 /// are forwarded to the Butler API.
 /// </summary>
-internal sealed class ButlerAdminOperationHandler(IntegrationTokenAdminOperations integrations) : IAdminOperationHandler
+internal sealed partial class ButlerAdminOperationHandler : IAdminOperationHandler
 {
     /// <summary>
     /// Because matching uses prefixes, an id that begins with an earlier one, such as

@@ -15,9 +15,10 @@ namespace Solo.Butler.Admin;
 /// admin screens. Every action is logged with the acting user and a target, both when it starts and
 /// when it ends.
 /// </summary>
-internal sealed class ButlerAdminOperationHandler(
+internal sealed partial class ButlerAdminOperationHandler(
     IHttpClientFactory httpClientFactory,
-    ILogger<ButlerAdminOperationHandler> logger) : IOperationHandler
+    ILogger<ButlerAdminOperationHandler> logger,
+    IntegrationTokenAdminOperations integrations) : IOperationHandler
 {
     private const string RolesPath = "/service/api/v1/roles";
 
@@ -334,13 +335,13 @@ internal sealed class ButlerAdminOperationHandler(
         {
             roleId,
             name = GetRequiredString(role, "name"),
-            isProtected = GetOptionalBoolean(role, "canBind"),
-            isDirectAssignmentAllowed = GetOptionalBoolean(role, "canAssignDirectly"),
+            canBind = GetOptionalBoolean(role, "canBind"),
+            canAssignDirectly = GetOptionalBoolean(role, "canAssignDirectly"),
             canDelete = GetOptionalBoolean(role, "canDelete"),
-            userCount,
-            orgUnitCount,
+            directUserCount = userCount,
+            bindingCount = orgUnitCount,
             systemAccountCount,
-            deleteMessage
+            deleteConfirmation = deleteMessage
         }, 200);
     }
 
@@ -705,7 +706,7 @@ internal sealed class ButlerAdminOperationHandler(
         email = GetOptionalString(holder, "email"),
         domainLogin = GetOptionalString(holder, "domainLogin"),
         accountType = GetOptionalString(holder, "accountType") ?? "—",
-        source = string.Join(", ", GetStringArray(holder, "sources").Select(TranslateSource)),
+        sources = string.Join(", ", GetStringArray(holder, "sources").Select(TranslateSource)),
         isManual = GetStringArray(holder, "sources").Contains("Manual", StringComparer.OrdinalIgnoreCase),
         canRemoveManual = GetOptionalBoolean(holder, "canRemoveManual")
     };
@@ -733,7 +734,7 @@ internal sealed class ButlerAdminOperationHandler(
             isManual = true,
             source = TranslateSource("Manual"),
             canRemoveManual = true,
-            isSelectable = true
+            isAvailable = true
         };
     }
 

@@ -19,6 +19,7 @@ public static class ButlerAdminServiceCollectionExtensions
         // from the container.
         services.AddAdminManifestProvider<ButlerAdminManifestProvider>();
         services.AddAdminOperationHandler<ButlerAdminOperationHandler>();
+        services.AddTransient<IntegrationTokenAdminOperations>();
         // Proxied admin routes go through this named client, so its base address comes from
         // ButlerOptions.ApiHost and each request carries tracing and an admin access token for
         // Butler.

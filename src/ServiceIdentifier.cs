@@ -1,0 +1,7 @@
+namespace Solo.Butler.Common.WellKnown;
+
+/// <summary>Идентификаторы сервисов Solo.</summary>
+public enum ServiceIdentifier
+{
+    Butler
+}
