@@ -40,6 +40,7 @@ internal sealed partial class ButlerAdminManifestProvider : IAdminManifestProvid
         ("deleteRole", "Удаляет роль."),
         ("loadRoleDirectUsers", "Возвращает прямых пользователей роли."),
         ("loadRoleSystemAccounts", "Возвращает системные учётные записи роли."),
+        ("loadRoleBindings", "Возвращает подразделения роли."),
         ("loadRoleBindingUsers", "Возвращает получателей привязки роли."),
         ("loadUserOptions", "Возвращает пользователей и системные учётные записи."),
         ("addRoleDirectUser", "Добавляет прямого получателя роли."),

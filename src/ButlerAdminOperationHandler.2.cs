@@ -31,6 +31,7 @@ internal sealed partial class ButlerAdminOperationHandler : IAdminOperationHandl
                ReasonOf(operation)) :
            HasOperation(operation.ActionId, "loadRoleDirectUsers") ||
            HasOperation(operation.ActionId, "loadRoleSystemAccounts") ||
+           HasOperation(operation.ActionId, "loadRoleBindings") ||
            HasOperation(operation.ActionId, "loadRoleBindingUsers") ||
            HasOperation(operation.ActionId, "loadUserOptions") ||
            HasOperation(operation.ActionId, "loadRoleOptions") ||

@@ -118,6 +118,8 @@ internal sealed class IntegrationTokenAdminOperations(IHttpClientFactory clients
                 {
                     id = client.GetProperty("id").GetString(),
                     name = client.GetProperty("name").GetString(),
+                    clientId = client.GetProperty("clientId").GetString(),
+                    summary = $"{client.GetProperty("audience").GetString()} · {client.GetProperty("scope").GetString()}",
                     active = client.GetProperty("active").GetBoolean(),
                     search = $"{client.GetProperty("name").GetString()}\n{client.GetProperty("clientId").GetString()}\n{client.GetProperty("audience").GetString()}"
                 }).ToArray();

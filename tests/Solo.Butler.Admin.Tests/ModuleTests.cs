@@ -47,7 +47,7 @@ public sealed class ModuleTests
         var routes = manifest.GetProperty("addAllowlistedProxyRoutes")[0];
         Assert.Equal("Solo.Butler.Admin", routes.GetProperty("clientName").GetString());
         var proxied = Strings(routes.GetProperty("actions"), "action");
-        Assert.All(["oidcAllowlist.setEnabled", "integration.revokeAll", "createSystemAccount", "deleteRoleBinding"],
+        Assert.All(["oidcAllowlist.setEnabled", "integration.revokeAll", "createSystemAccount", "loadRoleBindings", "deleteRoleBinding"],
             action => Assert.Contains(action, proxied));
 
         var screens = manifest.GetProperty("addScreen");

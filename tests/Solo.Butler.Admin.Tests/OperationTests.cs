@@ -139,6 +139,8 @@ public sealed class OperationTests
         Assert.Equal("butler.integration.1c", client.GetProperty("scope").GetString());
         var row = Assert.Single((await module.ItemsAsync("integration.search")).EnumerateArray());
         Assert.Equal($"Обмен 1С\n{client.GetProperty("clientId")}\n1c", row.GetProperty("search").GetString());
+        Assert.Equal(client.GetProperty("clientId").GetString(), row.GetProperty("clientId").GetString());
+        Assert.Equal("1c · butler.integration.1c", row.GetProperty("summary").GetString());
         Assert.Equal("Обмен 1С", (await module.JsonAsync("integration.get", new { clientId })).GetProperty("name").GetString());
 
         var first = await module.JsonAsync("integration.issue", new { clientId, name = "основной" });
@@ -190,6 +192,7 @@ public sealed class OperationTests
         Assert.Equal("Detail", (await KindAsync("getRoleBinding")).Kind);
         Assert.Equal("Created", (await KindAsync("createRole")).Kind);
         Assert.Equal("OptionsPage", (await KindAsync("loadUserOptions")).Kind);
+        Assert.Equal("OptionsPage", (await KindAsync("loadRoleBindings")).Kind);
         Assert.Equal("SuccessfulChange", (await KindAsync("updateRoleComposition")).Kind);
         var deleted = await KindAsync("deleteRoleBinding", new { bindingId = "b", reason = "устарела" });
         Assert.Equal(("DeleteResult", "deleteRoleBinding", "устарела"), (deleted.Kind, deleted.ActionId, deleted.Reason));
