@@ -15,7 +15,7 @@ internal sealed partial class ButlerAdminManifestProvider : IManifestProvider
     /// <param name="cancellationToken">Cancellation token.</param>
     public ValueTask<AdminManifestDefinition> GetManifestAsync(CancellationToken cancellationToken = default) =>
         ValueTask.FromResult(new ManifestBuilder()
-            .AddService("butler", "Butler", service => service.WithDescription("Управление Butler")
+            .AddService(ButlerAdminConstants.ServiceId, "Butler", service => service.WithDescription("Управление Butler")
                 .AddNavigationItem("oidcAllowlist", "Белый список OIDC", "oidcAllowlist", "/butler/oidc-allowlist")
                 .AddCollectionScreen("oidcAllowlist", "Белый список OIDC", "/butler/oidc-allowlist", OidcAllowlistAdminManifest.Configure)
                 .AddNavigationItem("integrationClients", "Интеграционные токены", "integrationClients", "/butler/integration-tokens")

@@ -1,5 +1,6 @@
 using System.Linq;
 using System.Net.Http.Json;
+using System.Security.Claims;
 using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
@@ -22,7 +23,7 @@ internal sealed partial class ButlerAdminOperationHandler(
 {
     private const string RolesPath = "/service/api/v1/roles";
 
-    public string ServiceId => "butler";
+    public string ServiceId => ButlerAdminConstants.ServiceId;
 
     public async ValueTask<AdminOperationResult> ExecuteAsync(ResolvedAction action, OperationRequest request,
         CancellationToken cancellationToken = default)
@@ -69,7 +70,7 @@ internal sealed partial class ButlerAdminOperationHandler(
                 "loadRoleOptions" => await LoadRoleOptionsAsync(request, cancellationToken),
                 "loadOrgUnitOptions" => await LoadOrgUnitOptionsAsync(request, cancellationToken),
                 _ when action.Action.Id.StartsWith("integration.", StringComparison.Ordinal) =>
-                    await new IntegrationTokenAdminOperations(httpClientFactory).ExecuteAsync(
+                    await integrations.ExecuteAsync(
                         action.Action.Id,
                         request,
                         cancellationToken),
@@ -688,7 +689,7 @@ internal sealed partial class ButlerAdminOperationHandler(
 
         // Paths are relative, so the named client must have a base address configured; otherwise
         // SendAsync throws.
-        var client = httpClientFactory.CreateClient("Solo.Butler.Admin");
+        var client = httpClientFactory.CreateClient(ButlerAdminConstants.ClientName);
         // ResponseHeadersRead returns before the body is buffered. The body is read later from the
         // open connection, which is released only when the response is disposed.
         return await client.SendAsync(request, HttpCompletionOption.ResponseHeadersRead, ct);
@@ -824,7 +825,7 @@ internal sealed partial class ButlerAdminOperationHandler(
     private static string GetActorId(Microsoft.AspNetCore.Http.HttpContext context)
     {
         return context.User.FindFirst("user_id")?.Value ??
-               context.User.FindFirst("http://schemas.xmlsoap.org/ws/2005/05/identity/claims/nameidentifier")?.Value ??
+               context.User.FindFirst(ClaimTypes.NameIdentifier)?.Value ??
                context.User.Identity?.Name ??
                "unknown";
     }
