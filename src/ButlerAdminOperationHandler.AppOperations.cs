@@ -1,5 +1,4 @@
 using System.Text.Json;
-using Microsoft.AspNetCore.Http;
 using Solo.Admin.SDK;
 using Solo.Admin.SDK.OperationResults;
 using Solo.Admin.SDK.Records;

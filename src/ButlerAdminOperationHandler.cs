@@ -1,10 +1,7 @@
-using System.Linq;
 using System.Net.Http.Json;
 using System.Security.Claims;
-using System.Text;
 using System.Text.Json;
 using Microsoft.Extensions.Logging;
-using Microsoft.Extensions.Primitives;
 using Solo.Admin.SDK;
 using Solo.Admin.SDK.OperationResults;
 using Solo.Admin.SDK.Records;

@@ -1,6 +1,5 @@
 using Solo.Admin.SDK;
 using Solo.Admin.SDK.Services;
-using Solo.Butler.Admin;
 using Solo.Butler.Common.WellKnown;
 using Solo.Butler.Options;
 using Solo.Tracer.Client;

@@ -1,5 +1,4 @@
 using System.Net.Http.Json;
-using System.Security.Claims;
 using System.Text.Json;
 using Solo.Admin.SDK.Builders;
 using Solo.Admin.SDK.OperationResults;

@@ -1,5 +1,3 @@
-using System.Security.Claims;
-using System.Text.Json;
 using Solo.Admin.SDK.Builders;
 
 namespace Solo.Butler.Admin;
