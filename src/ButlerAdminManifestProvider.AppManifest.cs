@@ -83,12 +83,6 @@ internal sealed partial class ButlerAdminManifestProvider : IAdminManifestProvid
                 .WithDefaultOptionsActions(ButlerAdminConstants.LoadOrgUnitOptionsActionId)
                 .WithItems("items", "id", "name", "accountId", "search")
                 .WithBooleanTabs("isDeleted", "Существующие УЗ", "Удалённые УЗ", "УЗ не найдены", "Удалённые УЗ отсутствуют")
-                .WithBooleanTabs(
-                       "isDeleted",
-                       "Существующие УЗ",
-                       "Удалённые УЗ",
-                       "УЗ не найдены",
-                       "Удалённые УЗ отсутствуют")
                 .AddRolesCell().WithCreatedItem("accountId")
                 .WithLabels("Создать УЗ", "Удалить УЗ", "Удалить системную учётную запись? Все её токены будут отозваны.", "Системные учётные записи не найдены")
                 .WithDeleteAvailabilityProperty("!isDeleted")
