@@ -7,7 +7,7 @@ using static Solo.Butler.Admin.Tests.ButlerModule;
 
 namespace Solo.Butler.Admin.Tests;
 
-/// <summary>Jobs 1 to 3: the registration and the two manifests.</summary>
+/// <summary>The registration and the two manifests.</summary>
 public sealed class ModuleTests
 {
     [Fact]

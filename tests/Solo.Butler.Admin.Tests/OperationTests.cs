@@ -5,7 +5,7 @@ using static Solo.Butler.Admin.Tests.ButlerModule;
 
 namespace Solo.Butler.Admin.Tests;
 
-/// <summary>Jobs 4 to 11: every operation through the SDK interfaces, against the Butler API stand-in.</summary>
+/// <summary>Every operation through the SDK interfaces, against the Butler API stand-in.</summary>
 public sealed class OperationTests
 {
     [Fact]

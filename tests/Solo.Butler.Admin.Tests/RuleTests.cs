@@ -4,7 +4,7 @@ using static Solo.Butler.Admin.Tests.ButlerModule;
 
 namespace Solo.Butler.Admin.Tests;
 
-/// <summary>The rules that the operation jobs rest on.</summary>
+/// <summary>The rules that the operations rest on.</summary>
 public sealed class RuleTests
 {
     [Theory]
