@@ -235,7 +235,7 @@ internal sealed partial class ButlerAdminOperationHandler(
         // Any role without a name or a valid non-empty id makes the whole search throw, not just
         // skip that role. Name filtering is case-insensitive, and a missing search returns every
         // role.
-        var rolesForDropdown = roleList
+        var roles = roleList
             .Where(role => Contains(GetRequiredString(role, "name"), search))
             .Select(role => new
             {
@@ -246,7 +246,7 @@ internal sealed partial class ButlerAdminOperationHandler(
             .ToArray();
 
         return AdminOperationResult.Json(
-            new { items = rolesForDropdown },
+            new { items = roles },
             (int)downstream.StatusCode);
     }
 
@@ -885,14 +885,14 @@ internal sealed partial class ButlerAdminOperationHandler(
         HttpResponseMessage response,
         CancellationToken ct)
     {
-        var document = await ReadJsonAsync(response, ct);
+        var root = await ReadJsonAsync(response, ct);
         // Non-array replies throw rather than being treated as empty, so a wrong shape surfaces as
         // a failed operation in the log.
-        if(document.ValueKind != JsonValueKind.Array)
+        if(root.ValueKind != JsonValueKind.Array)
             throw new InvalidOperationException("Butler returned an invalid array response.");
         // Each element is cloned so the array does not depend on the parent element's backing
         // document.
-        return document.EnumerateArray().Select(item => item.Clone()).ToArray();
+        return root.EnumerateArray().Select(item => item.Clone()).ToArray();
     }
 
     /// <summary>
